@@ -236,6 +236,7 @@ namespace Garvevex.Modbus
 
 						if ( this.RTSPostTxDelayMS > 0 )
 							Thread.Sleep( this.RTSPostTxDelayMS );
+						this.port.RTSEnable = false;
 
 						// This polls at most 101 times, sleeping timeoutMS/100 each time, so the
 						// wait is about timeoutMS in total. For example, 5000 ms gives 50 ms
@@ -287,8 +288,12 @@ namespace Garvevex.Modbus
 
 							if ( !packetResponse.IsValidRC() )
 								throw new ModbusException( "Response redundancy check failure!" );
-							if ( packetResponse.IsException() )
-								throw new ModbusException( "Exception response: " + packetResponse.Exception() + "!" );
+							// The function byte of an ASCII reply is still two hex characters, so the exception
+							// check reads an RTU copy, which leaves the reply as it arrived for the history.
+							Packet rtuResponse = new Packet( packetResponse );
+							rtuResponse.ConvertToRTU();
+							if ( rtuResponse.IsException() )
+								throw new ModbusException( "Exception response: " + rtuResponse.Exception() + "!" );
 						}
 						else
 							throw new ModbusException( "No response from device!" );
