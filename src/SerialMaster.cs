@@ -294,17 +294,10 @@ public class FileGet : Garvevex.DeviceActions.FileGet
                 this.fileSize =  System.Convert.ToInt32(respStr);
 
                 //update totals
-                int blocks = 1;
-                // With -1 as the chunk size (max per packet) this division gives a negative
-                // number, so blocks stays 1; TotalPackets then comes out as 1 through the -1 check
-                // below.
-                if(fileSize / dataBytesPerPacket > 1)
-                {
-                  // Example: a 5000 byte file in 2048 byte chunks gives 5000/2048 = 2, plus 1 = 3
-                  // blocks.
-                  blocks = (fileSize/this.dataBytesPerPacket) + 1;
-                }
-                this.totalRecords = (dataBytesPerPacket == -1?1:blocks);
+                // Counted as FileSend counts them: a last, partial chunk adds one, so a 5000 byte
+                // file in 2048 byte chunks gives 2 + 1 = 3 packets and 4096 bytes give 2. With -1
+                // as the chunk size (max per packet) TotalPackets is 1.
+                this.totalRecords = (dataBytesPerPacket == -1?1:fileSize/dataBytesPerPacket + ((fileSize%dataBytesPerPacket>0)?1:0));
               }
               else if(this.fileSize != System.Convert.ToInt32(respStr))
               {

@@ -14,7 +14,7 @@ using Xunit;
 // The Modbus data jobs, each through a master against the device stand-in.
 public class MasterTests : IDisposable
 {
-  readonly DeviceStandIn device = new DeviceStandIn(0, 1);
+  readonly DeviceStandIn device = new DeviceStandIn(0, 1, Path.GetTempPath());
   readonly List<Process> lines = new List<Process>();
 
   public MasterTests()
@@ -29,8 +29,13 @@ public class MasterTests : IDisposable
     device.Dispose();
   }
 
-  // An RTU reply over the network ends only after TimeoutMS of quiet, so the tests keep it short.
   SerialMasterIP Connect()
+  {
+    return Connect(device);
+  }
+
+  // An RTU reply over the network ends only after TimeoutMS of quiet, so the tests keep it short.
+  internal static SerialMasterIP Connect(DeviceStandIn device)
   {
     SerialMasterIP master = new SerialMasterIP();
     master.IPAddress = "127.0.0.1";
@@ -40,20 +45,27 @@ public class MasterTests : IDisposable
     return master;
   }
 
-  // A serial line to the stand-in: socat bridges a pty to its TCP port, as the README shows.
   SerialMaster OverPty(SerialMaster master)
+  {
+    lines.Add(OverPty(device, master));
+    return master;
+  }
+
+  // A serial line to the stand-in: socat bridges a pty to its TCP port, as the README shows. The
+  // caller ends the socat process it returns.
+  internal static Process OverPty(DeviceStandIn device, SerialMaster master)
   {
     string path = Path.Combine(Path.GetTempPath(), "garvevex-" + Guid.NewGuid().ToString("N"));
     ProcessStartInfo socat = new ProcessStartInfo("socat",
       "pty,raw,echo=0,link=" + path + " tcp:127.0.0.1:" + device.Port);
     socat.UseShellExecute = false;
-    lines.Add(Process.Start(socat));
+    Process line = Process.Start(socat);
     for (int i = 0; i < 100 && !File.Exists(path); i++)
       Thread.Sleep(50);
 
     master.Port.PortName = path;
     master.Open();
-    return master;
+    return line;
   }
 
   [Fact]

@@ -3,11 +3,16 @@
 // (a frame ends after a short quiet gap) or ASCII (':' up to CR LF); a frame with a bad check, or
 // for another device, gets no answer, as on a real line. A serial line reaches it through socat:
 //   socat pty,raw,echo=0,link=PATH tcp:127.0.0.1:PORT
-// Run as: DeviceStandIn.exe PORT [DEVICEID]
+// As the logger it keeps its clock in holding registers 1000-1005 and its recording state in 1007,
+// and serves the files and logs of a folder through text commands (function 0x41).
+// Run as: DeviceStandIn.exe PORT [DEVICEID [FOLDER]]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace Garvevex.Modbus.StandIn
@@ -20,18 +25,28 @@ namespace Garvevex.Modbus.StandIn
     // RTU has no end mark, so a frame ends once the line has been quiet this long.
     const int QuietGapMicroseconds = 20000;
 
+    // The most file bytes one GF reply carries when the master asks for "*".
+    const int MaxDataBytes = 256;
+
+    // How a log record starts, and how GL gives the time to start from.
+    const string LogTimeFormat = "MM/dd/yyyy HH:mm:ss";
+
     public bool[] Coils = new bool[TableSize];
     public bool[] Discretes = new bool[TableSize];
     public ushort[] HoldingRegisters = new ushort[TableSize];
     public ushort[] InputRegisters = new ushort[TableSize];
 
     readonly int deviceID;
+    readonly string folder;
     readonly TcpListener listener;
 
-    public DeviceStandIn(int port, int deviceID)
+    public DeviceStandIn(int port, int deviceID, string folder)
     {
       this.deviceID = deviceID;
+      this.folder = folder;
       this.listener = new TcpListener(IPAddress.Loopback, port);
+      // The logger records from start-up.
+      HoldingRegisters[1007] = 1;
     }
 
     /// <summary>
@@ -154,6 +169,8 @@ namespace Garvevex.Modbus.StandIn
           if (request.GetUINT16(2) >= TableSize)
             return ExceptionReply(function, 2);
           break;
+        case EFunctionCodes.USER_DEFINED_CODE:
+          return Command(request, reply);
         default:
           return ExceptionReply(function, 1);
       }
@@ -214,6 +231,113 @@ namespace Garvevex.Modbus.StandIn
     void WriteRegister(int address, ushort value)
     {
       HoldingRegisters[address] = value;
+
+      // A 0 in 1006 stops recording, which 1007 then shows; a 1 in 1007 is the reboot command,
+      // after which the logger records again.
+      if (address == 1006 && value == 0)
+        HoldingRegisters[1007] = 0;
+      if (address == 1007 && value == 1)
+        Console.WriteLine("Device {0}: reboot command, recording again.", deviceID);
+    }
+
+    /// <summary>
+    /// The text commands over the folder's files. An error reply keeps the fields of a normal one,
+    /// with zeros, so that the master reads its code.
+    /// </summary>
+    Packet Command(Packet request, Packet reply)
+    {
+      // The command runs from after the function code to before the CRC.
+      byte[] body = new byte[request.data.Length - 4];
+      Array.Copy(request.data, 2, body, 0, body.Length);
+      string[] fields = Encoding.ASCII.GetString(body).Split(',');
+      string path = Path.Combine(folder, fields[1]);
+
+      switch (fields[0])
+      {
+        case "GF":
+          // GF,name,start,count -> GFR,code,size,start,numbytes,data
+          if (!File.Exists(path))
+          {
+            reply.AddString("GFR,1,0,0,0,");
+            break;
+          }
+          byte[] file = File.ReadAllBytes(path);
+          int start = int.Parse(fields[2]);
+          int count = fields[3] == "*" ? MaxDataBytes : int.Parse(fields[3]);
+          count = Math.Max(0, Math.Min(count, file.Length - start));
+          reply.AddString("GFR,0," + file.Length + "," + start + "," + count + ",");
+          reply.AddData(file, start, count);
+          break;
+
+        case "SF":
+          // SF,name,start,numbytes,data -> SFR,code,start,numbyteswritten; the data, which may
+          // hold commas, follows the fourth comma.
+          int dataStart = 0;
+          for (int i = 0; i < 4; i++)
+            dataStart = Array.IndexOf(body, (byte)',', dataStart) + 1;
+          start = int.Parse(fields[2]);
+          count = int.Parse(fields[3]);
+          if (start > (File.Exists(path) ? new FileInfo(path).Length : 0))
+          {
+            reply.AddString("SFR,4,0,0");
+            break;
+          }
+          using (FileStream stream = new FileStream(path, start == 0 ? FileMode.Create : FileMode.Open))
+          {
+            stream.Position = start;
+            stream.Write(body, dataStart, count);
+          }
+          reply.AddString("SFR,0," + start + "," + count);
+          break;
+
+        case "GL":
+          // GL,log,time,recordnum,maxbytes -> GLR,code,recordnum, then len,record for each record
+          int recordNum = int.Parse(fields[3]);
+          if (!File.Exists(path))
+          {
+            reply.AddString("GLR,1,0,");
+            break;
+          }
+          List<string> records = LogRecords(path, DateTime.ParseExact(fields[2], LogTimeFormat, CultureInfo.InvariantCulture));
+          if (recordNum >= records.Count)
+          {
+            reply.AddString("GLR,6," + recordNum + ",");
+            break;
+          }
+          StringBuilder text = new StringBuilder("GLR,0," + recordNum + ",");
+          int maxBytes = int.Parse(fields[4]);
+          // Every reply carries at least one record, then as many more as fit in maxbytes.
+          for (int used = 0; recordNum < records.Count; recordNum++)
+          {
+            string entry = records[recordNum].Length + "," + records[recordNum];
+            if (used > 0 && used + entry.Length > maxBytes)
+              break;
+            text.Append(entry);
+            used += entry.Length;
+          }
+          reply.AddString(text.ToString());
+          break;
+
+        default:
+          return ExceptionReply(request.FunctionCode, 1);
+      }
+      return reply;
+    }
+
+    /// <summary>
+    /// The lines of a log logged at or after a time, which each line starts with.
+    /// </summary>
+    static List<string> LogRecords(string path, DateTime from)
+    {
+      List<string> records = new List<string>();
+      DateTime logged;
+
+      foreach (string line in File.ReadAllLines(path))
+        if (line.Length >= LogTimeFormat.Length &&
+          DateTime.TryParseExact(line.Substring(0, LogTimeFormat.Length), LogTimeFormat,
+            CultureInfo.InvariantCulture, DateTimeStyles.None, out logged) && logged >= from)
+          records.Add(line);
+      return records;
     }
 
     Packet ExceptionReply(byte function, byte code)
@@ -225,9 +349,11 @@ namespace Garvevex.Modbus.StandIn
 
     public static void Main(string[] args)
     {
-      DeviceStandIn device = new DeviceStandIn(int.Parse(args[0]), args.Length > 1 ? int.Parse(args[1]) : 1);
+      DeviceStandIn device = new DeviceStandIn(int.Parse(args[0]), args.Length > 1 ? int.Parse(args[1]) : 1,
+        args.Length > 2 ? args[2] : ".");
       device.Start();
-      Console.WriteLine("Device stand-in: ID {0} on 127.0.0.1:{1}", device.deviceID, device.Port);
+      Console.WriteLine("Device stand-in: ID {0} on 127.0.0.1:{1}, files in {2}", device.deviceID, device.Port,
+        Path.GetFullPath(device.folder));
       Thread.Sleep(Timeout.Infinite);
     }
   }
