@@ -50,13 +50,18 @@ public class DialogTests
   public void SerialDialogCancelRestores()
   {
     SerialMasterDlg dialog = SerialDialog();
+    int clearedDeviceID = -1;
     Assert.Equal(DialogResult.Cancel, Show(dialog, delegate
     {
+      dialog.Controls["textDeviceID"].Text = "";
+      clearedDeviceID = dialog.DeviceID;
       dialog.Protocol = EProtocols.RTU;
       dialog.RTSPostTxDelay = 40;
       dialog.WaitDSR = false;
       dialog.CancelButton.PerformClick();
     }));
+    Assert.Equal(0, clearedDeviceID);
+    Assert.Equal(7, dialog.DeviceID);
     Assert.Equal(EProtocols.ASCII, dialog.Protocol);
     Assert.Equal(4, dialog.RTSPostTxDelay);
     Assert.True(dialog.WaitDSR);
