@@ -161,13 +161,8 @@ namespace Garvevex.Modbus.StandIn
         case EFunctionCodes.READ_INPUT_REGISTERS:
         case EFunctionCodes.WRITE_MULTIPLE_COILS:
         case EFunctionCodes.WRITE_MULTIPLE_REGISTERS:
-          if (request.GetUINT16(2) + request.GetUINT16(4) > TableSize)
-            return ExceptionReply(function, 2);
-          break;
         case EFunctionCodes.WRITE_SINGLE_COIL:
         case EFunctionCodes.WRITE_SINGLE_REGISTER:
-          if (request.GetUINT16(2) >= TableSize)
-            return ExceptionReply(function, 2);
           break;
         case EFunctionCodes.USER_DEFINED_CODE:
           return Command(request, reply);
@@ -177,6 +172,10 @@ namespace Garvevex.Modbus.StandIn
 
       int address = request.GetUINT16(2);
       int count = request.GetUINT16(4);
+      // A single write names one address, where the others give a count; that field is its value.
+      bool single = function == 5 || function == 6;
+      if ((single ? address + 1 : address + count) > TableSize)
+        return ExceptionReply(function, 2);
 
       switch ((EFunctionCodes)function)
       {
