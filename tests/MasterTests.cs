@@ -216,7 +216,9 @@ public class MasterTests : IDisposable
 
     master.Protocol = EProtocols.ASCII;
     master.Port.Settings.Parity = Parity.None;
-    master.InitPort();
+    // A caller applies new settings by opening the port again; Open runs InitPort.
+    master.Close();
+    master.Open();
     Assert.Equal(StopBits.Two, master.Port.Settings.StopBits);
     Assert.Equal(7, master.Port.Settings.ByteSize);
     Assert.Equal(new ushort[] { 3, 4 }, master.ReadHoldingRegisters(400, 2));

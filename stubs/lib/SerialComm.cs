@@ -58,6 +58,9 @@ namespace Garvevex.SerialComm
     [NonSerialized]
     Queue<byte> received;
 
+    // The queue of the port that has each tty open now, by its name.
+    static Dictionary<string, Queue<byte>> openTtys = new Dictionary<string, Queue<byte>>();
+
     /// <summary>
     /// Opens the tty named by PortName; throws when it can't be opened.
     /// </summary>
@@ -70,12 +73,16 @@ namespace Garvevex.SerialComm
     {
       stream = OpenStream();
       received = new Queue<byte>();
+      string tty = stream is FileStream ? PortName : null;
+      if (tty != null)
+        lock (openTtys)
+          openTtys[tty] = received;
 
       // A reader thread gathers incoming bytes, so KeyPressed can tell whether any wait without
       // blocking the caller.
       Thread reader = new Thread(ReadLoop);
       reader.IsBackground = true;
-      reader.Start(new object[] { stream, received });
+      reader.Start(new object[] { stream, received, tty });
     }
 
     public virtual void Close()
@@ -89,6 +96,7 @@ namespace Garvevex.SerialComm
     {
       Stream from = (Stream)((object[])state)[0];
       Queue<byte> to = (Queue<byte>)((object[])state)[1];
+      string tty = (string)((object[])state)[2];
       byte[] buffer = new byte[1024];
       int count;
 
@@ -96,12 +104,22 @@ namespace Garvevex.SerialComm
       {
         while ((count = from.Read(buffer, 0, buffer.Length)) > 0)
         {
-          lock (to)
+          // A read blocked on a tty does not end when the tty is closed, so the reader of a closed
+          // port takes the next bytes that arrive: it hands them to the port that has the tty open
+          // now, and ends.
+          Queue<byte> now = to;
+          if (tty != null)
+            lock (openTtys)
+              now = openTtys[tty];
+
+          lock (now)
           {
             for (int i = 0; i < count; i++)
-              to.Enqueue(buffer[i]);
-            Monitor.PulseAll(to);
+              now.Enqueue(buffer[i]);
+            Monitor.PulseAll(now);
           }
+          if (now != to)
+            return;
         }
       }
       catch (Exception)
