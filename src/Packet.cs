@@ -348,8 +348,8 @@ namespace Garvevex.Modbus
     {
       if (IsException())
       {
-        // Byte 2 holds the exception code; codes outside 1 to 9 give "Unknown exception code", and
-        // a packet that is not an exception returns an empty string.
+        // Byte 2 holds the exception code; codes other than 1 to 8, 10 and 11 give "Unknown exception
+        // code", and a packet that is not an exception returns an empty string.
         switch (data[2])
         {
           case 1:
@@ -384,15 +384,20 @@ namespace Garvevex.Modbus
 
           case 7:
             {
-              return "Memory parity error";
+              return "Negative acknowledge";
             }
 
           case 8:
             {
+              return "Memory parity error";
+            }
+
+          case 10:
+            {
               return "Gateway path unavailable";
             }
 
-          case 9:
+          case 11:
             {
               return "Gateway target device failed to respond";
             }

@@ -484,8 +484,8 @@ public class LogDownload  : Garvevex.DeviceActions.LogDownload
           else
           {
             respStr = encoderResp.GetString(resp.data, 6, 1);
-            // A nonzero code not listed here sets neither done nor error, so the same request is
-            // sent again.
+            // A nonzero code not listed here is an error, so the same request is not sent again
+            // and again.
             if(respStr != "0")
             {
               if(respStr == "1")
@@ -501,6 +501,11 @@ public class LogDownload  : Garvevex.DeviceActions.LogDownload
               else if(respStr == "7")
               {
                 this.status = "Device reports cmd format error.";
+                this.error = true;
+              }
+              else
+              {
+                this.status = "Unexpected response code.";
                 this.error = true;
               }
             }
@@ -722,7 +727,8 @@ public class FileSend : Garvevex.DeviceActions.FileSend
 
   protected override void SendFile()
   {
-    FileStream inputFileStream = new FileStream(this.localFile,FileMode.Open);
+    // The file is only read, so a read-only file can be sent too.
+    FileStream inputFileStream = new FileStream(this.localFile,FileMode.Open,FileAccess.Read);
     BinaryReader inputFileReader = new BinaryReader(inputFileStream);
     byte[] inputFileData = new byte[(int)inputFileStream.Length];
     inputFileReader.Read(inputFileData, 0, (int)inputFileStream.Length);
@@ -808,8 +814,7 @@ public class FileSend : Garvevex.DeviceActions.FileSend
         else
         {
           respStr = encoderResp.GetString(resp.data, 6, 1);
-          // A nonzero code not listed here sets no error, so bytesSent still advances and the
-          // chunk counts as sent.
+          // Any nonzero code is a failure, so bytesSent never advances past an unconfirmed chunk.
           if(respStr != "0")
           {
             if(respStr == "3")
@@ -832,6 +837,11 @@ public class FileSend : Garvevex.DeviceActions.FileSend
             else if(respStr == "7")
             {
               this.status = "Command format error.";
+              this.error = true;
+            }
+            else
+            {
+              this.status = "Unexpected response code.";
               this.error = true;
             }
           }

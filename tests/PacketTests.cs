@@ -56,6 +56,13 @@ public class PacketTests
     reply.AddCRC();
     Assert.True(reply.IsException());
     Assert.Equal("Illegal data address", reply.Exception());
+    // Code 7 is a negative acknowledge, 9 is not a Modbus code, and 10 and 11 are the gateway codes.
+    reply.data[2] = 7;
+    Assert.Equal("Negative acknowledge", reply.Exception());
+    reply.data[2] = 9;
+    Assert.Equal("Unknown exception code", reply.Exception());
+    reply.data[2] = 11;
+    Assert.Equal("Gateway target device failed to respond", reply.Exception());
 
     Packet normal = ReadRequest();
     normal.AddCRC();
