@@ -13,7 +13,7 @@ namespace Garvevex.Modbus
       // The base constructor has already run, leaving Protocol as RTU; this replaces data with
       // address 0 and function code 1.
       data = new byte[2];
-      data[1] = 1;
+      data[1] = (byte)EFunctionCodes.READ_COIL_STATUS;
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ namespace Garvevex.Modbus
     {
       data = new byte[2];
       data[0] = (byte)DeviceID;
-      data[1] = 1;
+      data[1] = (byte)EFunctionCodes.READ_COIL_STATUS;
     }
   }
 
@@ -42,7 +42,7 @@ namespace Garvevex.Modbus
         // 10 is byte 4, mask 0x04.
         int byteIndex = (idx / 8) + 3;
         int value = 0x0001 << (idx % 8);
-        int actualValue = (int)data[byteIndex];
+        int actualValue = data[byteIndex];
 
         return (value & actualValue) > 0 ? 1 : 0;
       }

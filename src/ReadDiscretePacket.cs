@@ -12,7 +12,7 @@ namespace Garvevex.Modbus
     {
       // Protocol stays RTU from the base constructor; the address is 0 and the function code 2.
       data = new byte[2];
-      data[1] = 2;
+      data[1] = (byte)EFunctionCodes.READ_INPUT_STATUS;
     }
 
     /// <summary>
@@ -23,7 +23,7 @@ namespace Garvevex.Modbus
     {
       data = new byte[2];
       data[0] = (byte)DeviceID;
-      data[1] = 2;
+      data[1] = (byte)EFunctionCodes.READ_INPUT_STATUS;
     }
   }
 
@@ -41,7 +41,7 @@ namespace Garvevex.Modbus
         // idx 9 reads byte 4 with mask 0x02.
         int byteIndex = (idx / 8) + 3;
         int value = 0x0001 << (idx % 8);
-        int actualValue = (int)data[byteIndex];
+        int actualValue = data[byteIndex];
 
         return (value & actualValue) > 0 ? 1 : 0;
       }

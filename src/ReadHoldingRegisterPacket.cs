@@ -12,7 +12,7 @@ namespace Garvevex.Modbus
     {
       // Protocol stays RTU from the base constructor; the address is 0 and the function code 3.
       data = new byte[2];
-      data[1] = 3;
+      data[1] = (byte)EFunctionCodes.READ_HOLDING_REGISTERS;
     }
 
     /// <summary>
@@ -23,7 +23,7 @@ namespace Garvevex.Modbus
     {
       data = new byte[2];
       data[0] = (byte)DeviceID;
-      data[1] = 3;
+      data[1] = (byte)EFunctionCodes.READ_HOLDING_REGISTERS;
     }
   }
 

@@ -13,7 +13,7 @@ namespace Garvevex.Modbus
       // The address stays 0, the function code is 4, and Protocol is RTU from the base
       // constructor.
       data = new byte[2];
-      data[1] = 4;
+      data[1] = (byte)EFunctionCodes.READ_INPUT_REGISTERS;
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ namespace Garvevex.Modbus
     {
       data = new byte[2];
       data[0] = (byte)DeviceID;
-      data[1] = 4;
+      data[1] = (byte)EFunctionCodes.READ_INPUT_REGISTERS;
     }
   }
 }

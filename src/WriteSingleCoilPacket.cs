@@ -13,7 +13,7 @@ namespace Garvevex.Modbus
       // The address stays 0, the function code is 5, and Protocol is RTU from the base
       // constructor.
       data = new byte[2];
-      data[1] = 5;
+      data[1] = (byte)EFunctionCodes.WRITE_SINGLE_COIL;
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ namespace Garvevex.Modbus
     {
       data = new byte[2];
       data[0] = (byte)DeviceID;
-      data[1] = 5;
+      data[1] = (byte)EFunctionCodes.WRITE_SINGLE_COIL;
     }
   }
 }
