@@ -474,7 +474,6 @@ public class LogDownload  : Garvevex.DeviceActions.LogDownload
         else
         {
           Encoding encoderResp = Encoding.ASCII;
-          string respName = encoderResp.GetString(resp.data, 0, resp.data.Length);
           string respStr = encoderResp.GetString(resp.data, 2, 4);
           if(respStr != "GLR,")
           {
