@@ -150,10 +150,10 @@ namespace Garvevex.Modbus.StandIn
 
     Packet Reply(Packet request)
     {
-      byte function = request.FunctionCode;
-      Packet reply = new Packet(deviceID, (EFunctionCodes)function);
+      EFunctionCodes function = (EFunctionCodes)request.FunctionCode;
+      Packet reply = new Packet(deviceID, function);
 
-      switch ((EFunctionCodes)function)
+      switch (function)
       {
         case EFunctionCodes.READ_COIL_STATUS:
         case EFunctionCodes.READ_INPUT_STATUS:
@@ -173,15 +173,16 @@ namespace Garvevex.Modbus.StandIn
       int address = request.GetUINT16(2);
       int count = request.GetUINT16(4);
       // A single write names one address, where the others give a count; that field is its value.
-      bool single = function == 5 || function == 6;
+      bool single = function == EFunctionCodes.WRITE_SINGLE_COIL ||
+        function == EFunctionCodes.WRITE_SINGLE_REGISTER;
       if ((single ? address + 1 : address + count) > TableSize)
         return ExceptionReply(function, 2);
 
-      switch ((EFunctionCodes)function)
+      switch (function)
       {
         case EFunctionCodes.READ_COIL_STATUS:
         case EFunctionCodes.READ_INPUT_STATUS:
-          bool[] bits = function == 1 ? Coils : Discretes;
+          bool[] bits = function == EFunctionCodes.READ_COIL_STATUS ? Coils : Discretes;
           reply.AddUINT8((byte)((count + 7) / 8));
           // Eight bits to a byte, the lowest address in the lowest bit.
           for (int i = 0; i < count; i += 8)
@@ -196,7 +197,7 @@ namespace Garvevex.Modbus.StandIn
 
         case EFunctionCodes.READ_HOLDING_REGISTERS:
         case EFunctionCodes.READ_INPUT_REGISTERS:
-          ushort[] registers = function == 3 ? HoldingRegisters : InputRegisters;
+          ushort[] registers = function == EFunctionCodes.READ_HOLDING_REGISTERS ? HoldingRegisters : InputRegisters;
           reply.AddUINT8((byte)(count * 2));
           for (int i = 0; i < count; i++)
             reply.AddUINT16(registers[address + i]);
@@ -318,7 +319,7 @@ namespace Garvevex.Modbus.StandIn
           break;
 
         default:
-          return ExceptionReply(request.FunctionCode, 1);
+          return ExceptionReply(EFunctionCodes.USER_DEFINED_CODE, 1);
       }
       return reply;
     }
@@ -339,9 +340,9 @@ namespace Garvevex.Modbus.StandIn
       return records;
     }
 
-    Packet ExceptionReply(byte function, byte code)
+    Packet ExceptionReply(EFunctionCodes function, byte code)
     {
-      Packet reply = new Packet(deviceID, (EFunctionCodes)(function | 0x80));
+      Packet reply = new Packet(deviceID, function | (EFunctionCodes)0x80);
       reply.AddUINT8(code);
       return reply;
     }
