@@ -11,7 +11,7 @@ using Garvevex.Modbus.StandIn;
 using Garvevex.SerialComm;
 using Xunit;
 
-// The Modbus data jobs, each through a master against the device stand-in.
+// The Modbus functions, each through a master against the device stand-in.
 public class MasterTests : IDisposable
 {
   readonly DeviceStandIn device = new DeviceStandIn(0, 1, Path.GetTempPath());
